@@ -156,8 +156,12 @@ namespace QC4
         /// </summary>
         private void AddContextMenu()
         {
-            _notifyContextMenu = new ContextMenu();                                                           
-            notifyIcon.ContextMenu = _notifyContextMenu;
+            // The database may already have connected and PopulateContextMenu built the menu.
+            if(_notifyContextMenu == null)
+            {
+                _notifyContextMenu = new ContextMenu();                                                           
+                notifyIcon.ContextMenu = _notifyContextMenu;
+            }
         }
 
         /// <summary>
@@ -420,7 +424,7 @@ namespace QC4
                         _databaseConnection.DBFailedConnecting += new ConnectionFailedEventHandler(_databaseConnection_DBFailedConnecting);
 
                         //fire event
-                        _databaseConnection.Connect("<connection-key>");
+                        _databaseConnection.Connect("YOUR_CONNECT_TOKEN_HERE");
                     }
                     else
                     {
@@ -497,7 +501,7 @@ namespace QC4
             //if the connect object has been created try reconnect
             if(_databaseConnection != null)
             {
-                _databaseConnection.Connect("<connection-key>");
+                _databaseConnection.Connect("YOUR_CONNECT_TOKEN_HERE");
                 if(this.InvokeRequired)
                 {
                     this.BeginInvoke((MethodInvoker)  (() =>
@@ -2456,12 +2460,10 @@ namespace QC4
                 int removeIndex = -1;
                 int i=0;
                 
-                foreach(ButtonControl item in _buttonItems)
+                foreach(ButtonReciever item in _alertRecievers)
                 {
-                    // This matches the alert's ButtonID against the call buttons held in
-                    // _buttonItems. The alert is disposed only when such an entry is found and
-                    // removed.
-                    if(item.ButtonGUID == myButton.ButtonID)
+                    // The closed pop-up is found among the pop-ups by its request ID.
+                    if(item.ID == myButton.ID)
                     {
                         removeIndex = i;
                     }
@@ -2472,7 +2474,7 @@ namespace QC4
                 if(removeIndex>-1)
                 {
                     //delete
-                    _buttonItems.RemoveAt(removeIndex);
+                    _alertRecievers.RemoveAt(removeIndex);
                     //kill of the button context
                     myButton.Dispose();
                 }
