@@ -30,7 +30,9 @@ public static class Program
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        new Thread(() => Browser(port)) { IsBackground = true }.Start();
+        // Bound before the server reports itself ready, so a second stand-in fails at once.
+        var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+        new Thread(() => Browser(udp, port)) { IsBackground = true }.Start();
         Console.WriteLine("listening on 127.0.0.1:" + port);
         while (true)
         {
@@ -41,9 +43,8 @@ public static class Program
     }
 
     // SQL Server Resolution Protocol: any instance name is answered with this server's TCP port.
-    static void Browser(int port)
+    static void Browser(UdpClient udp, int port)
     {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
         while (true)
         {
             IPEndPoint from = null;
