@@ -1673,7 +1673,7 @@ namespace QC4
                 _buttonChangeInterLock=true;
                 
                 //remove all current buttons to make system reload itself
-                foreach (Control item in Controls)
+                foreach (Control item in Controls.Cast<Control>().ToList())
                 {
                     // Button controls are named "button_<id>" by AddButton. None of the designer
                     // controls begins with "button", so only alert buttons are disposed here.
