@@ -33,6 +33,7 @@ namespace QC4.Tests
         public readonly string UserID = Guid.NewGuid().ToString();
         public readonly string GroupID = Guid.NewGuid().ToString();
         public QC4_MainForm Form;
+        public List<string> TrayMenuAfterLoad;
         private readonly Process _server;
 
         public AppFixture()
@@ -66,7 +67,11 @@ namespace QC4.Tests
             var ui = new Thread(() =>
             {
                 Form = new QC4_MainForm();
-                Form.Load += (s, e) => loaded.Set();
+                Form.Load += (s, e) =>
+                {
+                    TrayMenuAfterLoad = ((NotifyIcon)Field(Form, "notifyIcon")).ContextMenu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToList();
+                    loaded.Set();
+                };
                 Application.Run(Form);
             });
             ui.SetApartmentState(ApartmentState.STA);

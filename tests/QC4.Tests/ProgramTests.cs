@@ -84,8 +84,7 @@ namespace QC4.Tests
         [Fact]
         public void TrayMenuBuiltByPopulateContextMenuStaysAfterLoad()
         {
-            var items = _app.Ui(() => ((NotifyIcon)AppFixture.Field(_app.Form, "notifyIcon")).ContextMenu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToList());
-            Assert.Equal(new[] { "Update Settings", "Debug On", "Do Not Disturb", "Close" }, items);
+            Assert.Equal(new[] { "Update Settings", "Debug On", "Do Not Disturb", "Close" }, _app.TrayMenuAfterLoad);
         }
 
         [Fact]
