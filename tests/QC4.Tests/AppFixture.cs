@@ -100,6 +100,11 @@ namespace QC4.Tests
             return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
         }
 
+        public static void Press(Form form, string button)
+        {
+            ((System.Windows.Forms.Button)Field(form, button)).PerformClick();
+        }
+
         /// <summary>Runs one of the form's own steps on its UI thread.</summary>
         public void Run(string method) { Ui(() => { Call(Form, method); }); }
 

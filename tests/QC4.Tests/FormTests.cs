@@ -10,11 +10,6 @@ namespace QC4.Tests
         private readonly AppFixture _app;
         public FormTests(AppFixture app) { _app = app; }
 
-        public static void Press(Form form, string button)
-        {
-            ((System.Windows.Forms.Button)AppFixture.Field(form, button)).PerformClick();
-        }
-
         [Fact]
         public void PromptRefusesABlankReplyUnlessAllowedAndCancelMarksCancelled()
         {
@@ -24,24 +19,24 @@ namespace QC4.Tests
                 var prompt = new FormUserInputPrompt { AllowBlankResponse = false, PromptText = "Why?" };
                 prompt.FormClosing += (s, e) => closings++;
                 prompt.Show();
-                Press(prompt, "_buttonOK");
+                AppFixture.Press(prompt, "_buttonOK");
                 Assert.Equal(0, closings);
                 Assert.True(prompt.Visible);
                 ((TextBox)AppFixture.Field(prompt, "_textResponse")).Text = "Coffee";
-                Press(prompt, "_buttonOK");
+                AppFixture.Press(prompt, "_buttonOK");
                 Assert.Equal(1, closings);
                 Assert.False(prompt.IsCancelled);
                 Assert.Equal("Coffee", prompt.Response);
 
                 var blank = new FormUserInputPrompt { AllowBlankResponse = true };
                 blank.Show();
-                Press(blank, "_buttonOK");
+                AppFixture.Press(blank, "_buttonOK");
                 Assert.False(blank.IsCancelled);
                 Assert.Equal("", blank.Response);
 
                 var cancelled = new FormUserInputPrompt { AllowBlankResponse = true };
                 cancelled.Show();
-                Press(cancelled, "_buttonCancel");
+                AppFixture.Press(cancelled, "_buttonCancel");
                 Assert.True(cancelled.IsCancelled);
 
                 var closed = new FormUserInputPrompt();
@@ -62,14 +57,14 @@ namespace QC4.Tests
                 var users = (CheckedListBox)AppFixture.Field(selection, "_listUsers");
                 users.SetItemChecked(0, true);
                 users.SetItemChecked(2, true);
-                Press(selection, "_buttonOK");
+                AppFixture.Press(selection, "_buttonOK");
                 Assert.False(selection.IsCancelled);
                 Assert.Equal(new[] { "PC-B" }, selection.SelectedComputers);
                 Assert.Equal(new[] { "Ann", "Cy" }, selection.SelectedUsers);
 
                 var cancelled = new FormUserSelection { Computers = new List<string> { "PC-A" }, Users = new List<string>() };
                 cancelled.Show();
-                Press(cancelled, "_buttonCancel");
+                AppFixture.Press(cancelled, "_buttonCancel");
                 Assert.True(cancelled.IsCancelled);
             });
         }

@@ -188,13 +188,13 @@ namespace QC4.Tests
 
             FormUserInputPrompt prompt = OpenForm<FormUserInputPrompt>();
             Assert.Equal("Which room?", prompt.PromptText);
-            _app.Ui(() => FormTests.Press(prompt, "_buttonOK"));
+            _app.Ui(() => AppFixture.Press(prompt, "_buttonOK"));
             Assert.True(_app.Ui(() => prompt.Visible));
             Assert.Null(OpenForm<FormUserSelection>());
             _app.Ui(() =>
             {
                 ((TextBox)AppFixture.Field(prompt, "_textResponse")).Text = "Room 4";
-                FormTests.Press(prompt, "_buttonOK");
+                AppFixture.Press(prompt, "_buttonOK");
             });
 
             FormUserSelection selection = OpenForm<FormUserSelection>();
@@ -203,7 +203,7 @@ namespace QC4.Tests
             _app.Ui(() =>
             {
                 ((CheckedListBox)AppFixture.Field(selection, "_listUsers")).SetItemChecked(0, true);
-                FormTests.Press(selection, "_buttonOK");
+                AppFixture.Press(selection, "_buttonOK");
             });
             var request = _app.Query("SELECT requestID, userResponse FROM qcRequests WHERE FKButtonID=@p0", ask);
             Assert.Equal("Room 4", request.Rows[0][1]);
@@ -234,7 +234,7 @@ namespace QC4.Tests
             _app.Ui(() =>
             {
                 ((TextBox)AppFixture.Field(reply, "_textResponse")).Text = "On my way";
-                FormTests.Press(reply, "_buttonOK");
+                AppFixture.Press(reply, "_buttonOK");
             });
             var link = _app.Query("SELECT responded, userResponse, respondedByComputer, FKRespondedByUserID FROM qcRequestLinks WHERE FKrequestID=@p0", first);
             Assert.Equal(new object[] { true, "On my way", Environment.MachineName, _app.UserID }, link.Rows[0].ItemArray);
