@@ -64,6 +64,7 @@ public class Engine
         readonly Dictionary<int, (int End, Func<string> Text)> _edits = new Dictionary<int, (int, Func<string>)>();
         readonly Dictionary<int, Func<string>> _after = new Dictionary<int, Func<string>>();
         readonly Dictionary<InsertSpecification, OutputIntoClause> _outputs = new Dictionary<InsertSpecification, OutputIntoClause>();
+        readonly Dictionary<string, string> _parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly HashSet<int> _appended = new HashSet<int>();
         readonly List<Output> _results = new List<Output>();
         IList<TSqlParserToken> _tokens;
@@ -105,11 +106,26 @@ public class Engine
             _results.Add(new Output { Error = message, ErrorNumber = number });
         }
 
-        SqliteCommand Command(string sql)
+        // Variables reach SQLite as parameters, bound with their values at the time the statement runs.
+        SqliteCommand Command(string sql, object[] values = null)
         {
             SqliteCommand command = _db.CreateCommand();
             command.CommandText = sql;
+            foreach (var p in _parameters) command.Parameters.AddWithValue(p.Value, Value(_variables[p.Key]));
+            for (int i = 0; values != null && i < values.Length; i++) command.Parameters.AddWithValue("$r" + i, Value(values[i]));
             return command;
+        }
+
+        static object Value(object value)
+        {
+            return value == null ? DBNull.Value : value is bool b ? (b ? 1L : 0L) : value;
+        }
+
+        string Parameter(string variable)
+        {
+            if (!_variables.ContainsKey(variable)) throw new SqlError(137, "Must declare the scalar variable \"" + variable + "\".");
+            if (!_parameters.TryGetValue(variable, out string name)) _parameters[variable] = name = "$v" + _parameters.Count;
+            return name;
         }
 
         void Execute(TSqlStatement statement)
@@ -163,7 +179,7 @@ public class Engine
                         var returned = Query(sql);
                         string into = _tables[((VariableTableReference)output.IntoTable).Variable.Name];
                         foreach (object[] row in returned.Rows)
-                            Command("INSERT INTO " + into + " VALUES (" + string.Join(",", row.Select(Literal)) + ")").ExecuteNonQuery();
+                            Command("INSERT INTO " + into + " VALUES (" + string.Join(",", row.Select((v, i) => "$r" + i)) + ")", row).ExecuteNonQuery();
                         _rowCount = returned.Rows.Count;
                         _results.Add(new Output { RowCount = _rowCount });
                         return;
@@ -247,18 +263,6 @@ public class Engine
             return new Output { Columns = columns, Rows = rows, RowCount = rows.Count };
         }
 
-        static string Literal(object value)
-        {
-            switch (value)
-            {
-                case null: return "NULL";
-                case string s: return "'" + s.Replace("'", "''") + "'";
-                case byte[] b: return "X'" + Convert.ToHexString(b) + "'";
-                case bool f: return f ? "1" : "0";
-                default: return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-        }
-
         string Render(TSqlFragment fragment)
         {
             _appended.Clear();
@@ -333,8 +337,7 @@ public class Engine
 
         public override void Visit(VariableReference node)
         {
-            Edit(node, () => _variables.TryGetValue(node.Name, out object value) ? Literal(value)
-                : throw new SqlError(137, "Must declare the scalar variable \"" + node.Name + "\"."));
+            Edit(node, () => Parameter(node.Name));
         }
 
         public override void Visit(SelectSetVariable node) => Edit(node, () => Part(node.Expression));
