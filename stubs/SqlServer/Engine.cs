@@ -20,7 +20,7 @@ public class Engine
         public string Error;
         public int ErrorNumber;
     }
-    class SqlError : Exception { public int Number; public SqlError(int number, string message) : base(message) { Number = number; } }
+    class SqlError : Exception { public int Number; public bool Reported; public SqlError(int number, string message) : base(message) { Number = number; } }
 
     const string Now = "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))";
     const string NewGuid = "(lower(hex(randomblob(4))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(6))))";
@@ -193,11 +193,13 @@ public class Engine
             catch (SqliteException e)
             {
                 Fail(sql ?? "", 50000, e.Message);
-                throw new SqlError(50000, e.Message);
+                throw new SqlError(50000, e.Message) { Reported = true };
             }
-            catch (SqlError e)
+            catch (SqlError e) when (!e.Reported)
             {
-                Fail(sql ?? "", e.Number, e.Message);
+                // Reported once, by the statement that failed, not again by the IF or BEGIN around it.
+                Fail(sql ?? _sql.Substring(statement.StartOffset, statement.FragmentLength), e.Number, e.Message);
+                e.Reported = true;
                 throw;
             }
         }
