@@ -74,6 +74,7 @@ namespace QC4
                             SoundPlayer player = new SoundPlayer(stream);
                             // Play returns at once, so with several sounds queued each new one
                             // cuts off the one before.
+                            player.Load();
                             player.Play();
                         }
                     }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using SQL;
 using Xunit;
@@ -47,6 +48,21 @@ namespace QC4.Tests
             _app.Execute("INSERT INTO qcRequests (requestID,FKButtonID,submittedByUser,submittedByComputer,FKSubmittedUserID) VALUES (@p0,@p1,'ann',@p2,@p3)", id, buttonID, submittedBy, _app.UserID);
             _app.Execute("INSERT INTO qcRequestLinks (FKrequestID," + linkColumn + ",submittedByUser,submittedByComputer) VALUES (@p0,@p1,'ann',@p2)", id, linkValue, submittedBy);
             return id;
+        }
+
+        /// <summary>A short WAV: a RIFF header and 4000 samples of 16-bit mono PCM.</summary>
+        private static byte[] Wav()
+        {
+            using (var stream = new MemoryStream())
+            using (var writer = new BinaryWriter(stream))
+            {
+                writer.Write("RIFF".ToCharArray()); writer.Write(36 + 8000); writer.Write("WAVEfmt ".ToCharArray());
+                writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(8000); writer.Write(16000); writer.Write((short)2); writer.Write((short)16);
+                writer.Write("data".ToCharArray()); writer.Write(8000);
+                for (int i = 0; i < 4000; i++) writer.Write((short)(Math.Sin(i * 0.3) * 8000));
+                writer.Flush();
+                return stream.ToArray();
+            }
         }
 
         private MenuItem TrayItem(string text)
@@ -218,7 +234,7 @@ namespace QC4.Tests
         public void OpenRequestShowsAPopUpAndRespondOrCloseAnswersIt()
         {
             _app.ClearCalls();
-            string help = _app.AddButton("Help", 1, "enableAcknowledge,border,popupMessage", 1, "blue", "Please come");
+            string help = _app.AddButton("Help", 1, "enableAcknowledge,border,popupMessage,playSound,sound", 1, "blue", "Please come", 1, Wav());
             string first = AddRequest(help, "computerName", Environment.MachineName);
             string second = AddRequest(help, "FKUserID", _app.UserID);
             _app.Run("CheckForAlerts");
@@ -246,6 +262,8 @@ namespace QC4.Tests
             Assert.Equal(false, _app.Query("SELECT closed FROM qcRequests WHERE requestID=@p0", second).Rows[0][0]);
             _app.Run("CheckForAlerts");
             Assert.Empty(_app.PopUps);
+            // The pop-ups' sound plays a second after they show; the queue empties once it has played.
+            Assert.True(SpinWait.SpinUntil(() => ((List<SoundItem>)AppFixture.Field(AppFixture.Field(_app.Form, "_alertSound"), "_sounds")).Count == 0, 5000));
             _app.ClearCalls();
         }
 
