@@ -195,6 +195,7 @@ namespace Tallarix
                                     // For example, "sql_server=HOST\INST" sets server to "HOST"
                                     // and instance to "INST". With "(local)\INST" the server keeps
                                     // its earlier or default value and only the instance changes.
+                                    // "sql_server=HOST" alone sets only the server.
                                     string _sqlServer = components[1];
                                     if (_sqlServer.Split('\\').Count() > 0)
                                     {
@@ -202,7 +203,7 @@ namespace Tallarix
                                         {
                                             _server = _sqlServer.Split('\\')[0];
                                         }
-                                        _instance = _sqlServer.Split('\\')[1];
+                                        if (_sqlServer.Split('\\').Count() > 1) _instance = _sqlServer.Split('\\')[1];
                                     }
                                     break;
 

@@ -24,6 +24,14 @@ namespace QC4.Tests
             Assert.Equal("INST", ini.Instance);
             Assert.Equal("two", ini.Database);
             Assert.Equal("sounds", ini.ButtonSoundsPath);
+
+            File.WriteAllLines(file, new[] { "sql_server=ALONE", "database=three" });
+            loaded = null;
+            ini.LoadSettingsFromIni();
+            Assert.Equal("File Loaded", loaded);
+            Assert.Equal("ALONE", ini.Server);
+            Assert.Equal("INST", ini.Instance);
+            Assert.Equal("three", ini.Database);
         }
 
         [Fact]
