@@ -94,7 +94,11 @@ namespace QC4
                     // The blank background is drawn first so the icon thumbnail is layered over it
                     // at 50 by 50.
                     graphics.DrawImage(QC4.Properties.Resources.QuickCallButtonBackground_BackgroundBlank, 0, 0, 50, 50);
-                    graphics.DrawImage(System.Drawing.Image.FromStream(ms, true).GetThumbnailImage(50, 50, new System.Drawing.Image.GetThumbnailImageAbort(delegate { return false; }), IntPtr.Zero), imgRectangle);
+                    using (var image = System.Drawing.Image.FromStream(ms, true))
+                    using (var thumbnail = image.GetThumbnailImage(50, 50, new System.Drawing.Image.GetThumbnailImageAbort(delegate { return false; }), IntPtr.Zero))
+                    {
+                        graphics.DrawImage(thumbnail, imgRectangle);
+                    }
                 }
                 _button.BackgroundImage = bmp;
             }
@@ -311,7 +315,7 @@ JOIN sysUser ON usrGroupMembership.FKUserID = sysUser.userID
                     myCommand.Dispose();
                     myReader.Close();
                 }
-                catch { }
+                catch { MessageBox.Show("Your request could not be submitted"); }
                 // Continues only when the insert returned an ID.
                 if (newID != "")
                 {
@@ -382,12 +386,17 @@ JOIN sysUser ON usrGroupMembership.FKUserID = sysUser.userID
                                 linkCommand.CommandText = sql;
                                 linkCommand.Connection = conn2;
                                 conn2.Open();
-                                // All link inserts run as one batch; a failure is swallowed and
-                                // the confirmation below still shows.
+                                // All link inserts run as one batch; a failure is reported
+                                // instead of the confirmation below.
                                 linkCommand.ExecuteNonQuery();
                             }
                         }
-                        catch { }
+                        catch
+                        {
+                            MessageBox.Show("Your request could not be submitted");
+                            linkCommand.Dispose();
+                            return;
+                        }
                     }
                     linkCommand.Dispose();
                     if (this.ConfirmSubmitted)
