@@ -127,7 +127,9 @@ namespace QC4
             
             //setup timers
             _timerCheckForSettingChanges.Interval = 5000;
-            // This is a System.Timers timer, so its Elapsed runs LoadSettings off the UI thread.
+            // This is a System.Timers timer; the form as its SynchronizingObject runs LoadSettings
+            // on the UI thread, beside the button adds and layout that LoadSettings queues there.
+            _timerCheckForSettingChanges.SynchronizingObject = this;
             _timerCheckForSettingChanges.Elapsed += new _Timers.ElapsedEventHandler(_timerCheckForSettingChanges_Elapsed);
 
             // _timerAlertCheck is created by InitializeComponent, so it must be configured after
@@ -294,7 +296,7 @@ namespace QC4
 
             // The position is saved only after the form has moved from where it was placed at
             // start-up.
-            if(this.Location != _initialScreenLocation)
+            if(this.Location != _initialScreenLocation && _databaseConnection != null)
             {
                 // The position is saved as "x,y", the format parsed when the connection comes up.
                 _databaseConnection.SaveUserSettingValue("QCLocation",this.Location.X.ToString() +  "," + this.Location.Y.ToString(),System.Environment.MachineName,System.Environment.UserDomainName + "\\" +System.Environment.UserName);
@@ -644,6 +646,8 @@ namespace QC4
                         _location = dr[0].ToString();
                     
                 }
+                dr.Close();
+                cn.Close();
                 
                 //query for new machine to register id from enviroment
                 if(_location == "")
@@ -655,6 +659,7 @@ namespace QC4
                     command = new SqlCommand(sql,cn);   
                     cn.Open();
                     command.ExecuteNonQuery();
+                    cn.Close();
                     
                 }
                 
@@ -1565,8 +1570,8 @@ namespace QC4
                 
             }
             
-            //process control removal list
-            foreach(int ind in _removeControlCheck)
+            //process control removal list, from the last position back so earlier positions hold
+            foreach(int ind in _removeControlCheck.OrderByDescending(i => i))
             {
                 // Off the UI thread, each removal is queued and runs later. A failure there is
                 // swallowed because the index may no longer point at a control by then.
@@ -1592,10 +1597,10 @@ namespace QC4
             }
             
             //process button removal
-            foreach(int valToBeRemoved in _removeButtonCheck)
+            foreach(int valToBeRemoved in _removeButtonCheck.OrderByDescending(i => i))
             {
-                // Removal by position in _buttonItems. Positions were gathered before any
-                // RemoveAt, and an index that has run past the end is ignored by the catch.
+                // Removal by position in _buttonItems, from the last back, so positions gathered
+                // before any RemoveAt still hold. An index past the end is ignored by the catch.
                 try
                 {
                     _buttonItems.RemoveAt(valToBeRemoved);
@@ -2328,14 +2333,14 @@ namespace QC4
                     if(_currentButton.Flag==false)
                     {                            
                         _currentButton.Dispose();
-                        // Indices are gathered in list order before any removal. An index outside
-                        // the list is skipped by the bounds check below.
+                        // Indices are gathered in list order before any removal and removed from the
+                        // last back. An index outside the list is skipped by the bounds check below.
                         _removeAlertChecks.Add(this._alertRecievers.IndexOf(_currentButton));
                     }
                 }
                 
                 //process removal from our button container list
-                foreach(int _index in _removeAlertChecks)
+                foreach(int _index in _removeAlertChecks.OrderByDescending(i => i))
                 {
                     //check were in bounds
                     if(_index > -1 && _index < _alertRecievers.Count)

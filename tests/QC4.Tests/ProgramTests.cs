@@ -104,6 +104,30 @@ namespace QC4.Tests
         }
 
         [Fact]
+        public void ClosingAfterAMoveSavesThePositionAndWithoutAConnectionStillCloses()
+        {
+            Point start = _app.Ui(() => _app.Form.Location);
+            var closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            _app.Ui(() =>
+            {
+                _app.Form.Location = new Point(start.X + 7, start.Y + 3);
+                AppFixture.Call(_app.Form, "QC4_MainForm_FormClosing", _app.Form, closing);
+            });
+            Assert.Equal((start.X + 7) + "," + (start.Y + 3), SQLUniversalTests.Connected().GetUserSettingValue("QCLocation", Environment.MachineName, AppFixture.UserName));
+
+            // A server that was never reached leaves no connection object.
+            var connection = typeof(QC4_MainForm).GetField("_databaseConnection", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            object live = connection.GetValue(null);
+            connection.SetValue(null, null);
+            try { _app.Ui(() => AppFixture.Call(_app.Form, "QC4_MainForm_FormClosing", _app.Form, closing)); }
+            finally
+            {
+                connection.SetValue(null, live);
+                _app.Ui(() => _app.Form.Location = start);
+            }
+        }
+
+        [Fact]
         public void VerboseLoggingWritesStartUpRowsAndDebugModeLogsTheButtonQuery()
         {
             Assert.NotEmpty(_app.Query("SELECT logEntry FROM qcLogging WHERE networkName=@p0 AND logEntry LIKE 'Location loaded%'", Environment.MachineName).Rows);
@@ -134,6 +158,14 @@ namespace QC4.Tests
             _app.Run("LoadSettings");
             Assert.Equal(new[] { "User", "Renamed", "All" }, Buttons.Select(b => b.ButtonOject.Title));
             Assert.Equal(3, _app.Ui(() => _app.Form.Controls.Cast<Control>().Count(c => c.Name.StartsWith("button_"))));
+
+            // An edit and a removal in one pass take out their own two controls and no other.
+            _app.Execute("UPDATE qcButton SET lastEdit=DATEADD(DAY,2,GETDATE()) WHERE title='All'");
+            _app.Execute("UPDATE qcButton SET isActive=0 WHERE buttonID=@p0", user);
+            _app.Run("LoadSettings");
+            Assert.Equal(new[] { "Renamed", "All" }, Buttons.Select(b => b.ButtonOject.Title));
+            Assert.Equal(new[] { "_panelWorkspace", "_pictureBoxButton", "button_" + group, "button_" + Buttons[1].ButtonGUID }.OrderBy(n => n),
+                _app.Ui(() => _app.Form.Controls.Cast<Control>().Select(c => c.Name).OrderBy(n => n).ToArray()));
             _app.ClearCalls();
             Assert.Empty(Buttons);
         }
@@ -189,6 +221,20 @@ namespace QC4.Tests
             Assert.Equal(_app.UserID, links.Rows[0][0]);
             Assert.Equal("PC-B", links.Rows[1][1]);
             Assert.Equal(false, links.Rows[1][2]);
+
+            // With the server gone, the click says that the request was not sent.
+            Button button = Buttons.Single().ButtonOject;
+            SQLUniversal live = button.DatabaseConnection;
+            button.DatabaseConnection = new SQLUniversal { DBHostServer = "127.0.0.2", DBHostInstance = "QC", DBHostDatabase = "QuickCall" };
+            button.DatabaseConnection.Connect(SQLUniversalTests.Token);
+            _app.Form.BeginInvoke((MethodInvoker)(() => Click(Buttons.Single().ControlObject)));
+            Form message = null;
+            SpinWait.SpinUntil(() => (message = _app.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox")))) != null, 15000);
+            button.DatabaseConnection = live;
+            Assert.NotNull(message);
+            Assert.Equal("Your request could not be submitted", AppFixture.Field(message, "msgbox_text"));
+            _app.Ui(() => message.Close());
+            Assert.Equal(1, _app.Query("SELECT * FROM qcRequests").Rows.Count);
             _app.ClearCalls();
         }
 
@@ -295,6 +341,15 @@ namespace QC4.Tests
             _app.Run("CheckForAlerts");
             Assert.Empty(_app.PopUps);
             Assert.True(_app.Ui(() => ((Form)AppFixture.Field(popUp, "_item")).IsDisposed));
+
+            // Two of three close in one poll; the one still open stays on screen, once.
+            foreach (int i in new[] { 1, 2, 3 }) AddRequest(help, "computerName", Environment.MachineName);
+            _app.Run("CheckForAlerts");
+            List<ButtonReciever> three = _app.PopUps;
+            _app.Execute("UPDATE qcRequests SET closed=1 WHERE requestID<>@p0", three[2].ID);
+            _app.Run("CheckForAlerts");
+            Assert.Equal(new[] { three[2] }, _app.PopUps);
+            Assert.False(_app.Ui(() => ((Form)AppFixture.Field(three[2], "_item")).IsDisposed));
             _app.ClearCalls();
         }
 
