@@ -62,9 +62,8 @@ namespace QC4
         public void Show()
         {
             // Creates the main form that the notification is displayed in
-            _item = new Form();
-            // Y here is read back from the form being built, which starts at 0.
-            _item.Location = new Point(X, Y);
+            // Y is read from the form it replaces, where the caller's value is held.
+            _item = new Form() { Location = new Point(X, Y) };
             _item.Size = new Size(500, 300);
             _item.Text = Title;
             _item.MaximizeBox = false;

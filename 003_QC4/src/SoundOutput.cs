@@ -19,17 +19,20 @@ namespace QC4
         public void Play(SoundItem sound)
         {
             bool duplicate = false;
-            foreach (SoundItem used in _sounds)
+            lock (_sounds)
             {
-                // A sound whose ID is already queued is skipped; once the queue is cleared the
-                // same ID can play again.
-                if (used.ID == sound.ID)duplicate = true;
-            }
-            if (!duplicate){
-                _sounds.Add(sound);
-                // Restarting the timer delays playback until one second after the latest added
-                // sound.
-                _player.Start();
+                foreach (SoundItem used in _sounds)
+                {
+                    // A sound whose ID is already queued is skipped; once the queue is cleared the
+                    // same ID can play again.
+                    if (used.ID == sound.ID)duplicate = true;
+                }
+                if (!duplicate){
+                    _sounds.Add(sound);
+                    // Restarting the timer delays playback until one second after the latest added
+                    // sound.
+                    _player.Start();
+                }
             }
         }
         #endregion
@@ -47,7 +50,7 @@ namespace QC4
             _player.Enabled = true;
             _player.Elapsed += new ElapsedEventHandler(Player_Elapsed);
             // Timers.Timer raises Elapsed on a thread-pool thread, so this list is shared between
-            // that thread and callers of Play without a lock.
+            // that thread and callers of Play under a lock on the list.
             _player.Start();
         }
         #endregion
@@ -62,26 +65,30 @@ namespace QC4
         {
             // The timer is stopped so it only runs again when Play queues something new.
             _player.Stop();
-            // Checks to see if any sounds are in the queue to be played
-            if (_sounds.Count > 0)
+            lock (_sounds)
             {
-                try
+                // Checks to see if any sounds are in the queue to be played
+                if (_sounds.Count > 0)
                 {
-                    foreach (SoundItem sound in _sounds)
+                    try
                     {
-                        using (MemoryStream stream = new MemoryStream(sound.Sound))
+                        foreach (SoundItem sound in _sounds)
                         {
-                            SoundPlayer player = new SoundPlayer(stream);
-                            // Play returns at once, so with several sounds queued each new one
-                            // cuts off the one before.
-                            player.Load();
-                            player.Play();
+                            using (MemoryStream stream = new MemoryStream(sound.Sound))
+                            {
+                                SoundPlayer player = new SoundPlayer(stream);
+                                // Play returns at once, so with several sounds queued each new one
+                                // cuts off the one before.
+                                player.Load();
+                                player.Play();
+                            }
                         }
+                        // after the sounds are played, the sound queue is cleared
+                        _sounds.Clear();
                     }
-                    // after the sounds are played, the sound queue is cleared
-                    _sounds.Clear();
+                    // A sound that cannot be played is dropped with the rest of the queue.
+                    catch { _sounds.Clear(); }
                 }
-                catch { }
             }
         }
         #endregion
