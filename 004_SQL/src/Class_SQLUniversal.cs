@@ -453,6 +453,7 @@ namespace SQL
             }
             catch
             {
+                if (SQLconnection != null) SQLconnection.Dispose();
                 return "";
             }
             return returnValue;
@@ -491,6 +492,7 @@ namespace SQL
             }
             catch
             {
+                if (SQLconnection != null) SQLconnection.Dispose();
                 return "";
             }
             return returnValue;
@@ -547,6 +549,7 @@ namespace SQL
             }
             catch
             {
+                if (SQLconnection != null) SQLconnection.Dispose();
                 return "";
             }
             return returnValue;
@@ -604,6 +607,7 @@ namespace SQL
             }
             catch
             {
+                if (SQLconnection != null) SQLconnection.Dispose();
                 return null;
             }
             return returnValue;
@@ -644,6 +648,7 @@ namespace SQL
             }
             catch
             {
+                if (SQLconnection != null) SQLconnection.Dispose();
                 return null;
             }
             return returnValue;
@@ -678,8 +683,9 @@ namespace SQL
                     SQLconnection.Close();
                     SQLcommand.Dispose();
                 }
-                catch
+                catch (Exception e)
                 {
+                    this.ParseError(e.ToString());
                 }
             }
         }

@@ -91,6 +91,7 @@ namespace SQL
                     }
                 }
                 dataBuffer = null;
+                pingSender.Dispose();
                 pingSender = null;
             }
             GC.Collect();
