@@ -31,7 +31,7 @@ namespace QC4
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(QC4_MainForm));
             this._panelBorderLeft = new System.Windows.Forms.Panel();
             this._panelRight = new System.Windows.Forms.Panel();
-            this.panelBorderLeft = new System.Windows.Forms.Panel();
+            this._panelBorderRight = new System.Windows.Forms.Panel();
             this._panelBottom = new System.Windows.Forms.Panel();
             this._panelBottomBorder = new System.Windows.Forms.Panel();
             this._panelBottomRight = new System.Windows.Forms.Panel();
@@ -66,7 +66,7 @@ namespace QC4
             // _panelRight
             // 
             this._panelRight.BackColor = System.Drawing.Color.Transparent;
-            this._panelRight.Controls.Add(this.panelBorderLeft);
+            this._panelRight.Controls.Add(this._panelBorderRight);
             this._panelRight.Dock = System.Windows.Forms.DockStyle.Right;
             this._panelRight.Location = new System.Drawing.Point(505, 27);
             this._panelRight.Margin = new System.Windows.Forms.Padding(4);
@@ -74,16 +74,16 @@ namespace QC4
             this._panelRight.Size = new System.Drawing.Size(20, 429);
             this._panelRight.TabIndex = 4;
             // 
-            // panelBorderLeft
+            // _panelBorderRight
             // 
-            this.panelBorderLeft.BackColor = System.Drawing.Color.Transparent;
-            this.panelBorderLeft.BackgroundImage = global::QC4.Properties.Resources.Right_Border;
-            this.panelBorderLeft.Dock = System.Windows.Forms.DockStyle.Right;
-            this.panelBorderLeft.Location = new System.Drawing.Point(0, 0);
-            this.panelBorderLeft.Margin = new System.Windows.Forms.Padding(4);
-            this.panelBorderLeft.Name = "panelBorderLeft";
-            this.panelBorderLeft.Size = new System.Drawing.Size(20, 429);
-            this.panelBorderLeft.TabIndex = 6;
+            this._panelBorderRight.BackColor = System.Drawing.Color.Transparent;
+            this._panelBorderRight.BackgroundImage = global::QC4.Properties.Resources.Right_Border;
+            this._panelBorderRight.Dock = System.Windows.Forms.DockStyle.Right;
+            this._panelBorderRight.Location = new System.Drawing.Point(0, 0);
+            this._panelBorderRight.Margin = new System.Windows.Forms.Padding(4);
+            this._panelBorderRight.Name = "_panelBorderRight";
+            this._panelBorderRight.Size = new System.Drawing.Size(20, 429);
+            this._panelBorderRight.TabIndex = 6;
             // 
             // _panelBottom
             // 
@@ -275,7 +275,7 @@ namespace QC4
         private System.Windows.Forms.Panel _panelRight;
         private System.Windows.Forms.Panel _panelTopLeft;
         private System.Windows.Forms.Panel _panelBorderLeft;
-        private System.Windows.Forms.Panel panelBorderLeft;
+        private System.Windows.Forms.Panel _panelBorderRight;
         private System.Windows.Forms.Panel _panelBottomBorder;
         private System.Windows.Forms.Panel _panelBorderTop;
         private System.Windows.Forms.Panel _panelBackground;
