@@ -1717,12 +1717,12 @@ namespace QC4
         private void LocateButtons(int buttonSideLength)
         {
             int _noSquares = 0;
-            int _formWidth = _panelRight.Width;
-            int _formHeight = _panelBottom.Height;
+            int _formRightPanel = _panelRight.Width;
+            int _formBottomPanel = _panelBottom.Height;
             int _formTopPanel = _panelTop.Height;
             int _formLeftPanel = _panelBorderLeft.Width;
             int _squareLength = 1;
-            int _fullWDith = 0;
+            int _noRows = 0;
             int _buttonMargin = 10;
             int buttonLocationX = _formLeftPanel;
             int buttonLocationY = _formTopPanel;
@@ -1736,12 +1736,12 @@ namespace QC4
             {
                 foreach (ButtonControl buttonObject in _buttonItems)
                 {
-                    //increase width count
+                    //increase row count
                     if(_firstButton)
                     {
-                        // _fullWDith counts rows rather than width. It grows once on the first
-                        // button of each row, because _firstButton is set again after every wrap.
-                        _fullWDith++;
+                        // _noRows grows once on the first button of each row, because
+                        // _firstButton is set again after every wrap.
+                        _noRows++;
                         _firstButton = false;
                     }
                     
@@ -1792,7 +1792,7 @@ namespace QC4
             }
                   
             //set form size
-            _formExpandedSize = new Size(_formLeftPanel +  _formWidth +  + (_noSquares * buttonSideLength) +( (_noSquares-1) * _buttonMargin),_formTopPanel +  _formHeight + (_fullWDith * buttonSideLength) +( (_fullWDith-1) * _buttonMargin));
+            _formExpandedSize = new Size(_formLeftPanel +  _formRightPanel + (_noSquares * buttonSideLength) +( (_noSquares-1) * _buttonMargin),_formTopPanel +  _formBottomPanel + (_noRows * buttonSideLength) +( (_noRows-1) * _buttonMargin));
             
             this._panelWorkspace.Size = _formExpandedSize;            
                         
