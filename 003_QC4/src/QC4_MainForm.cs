@@ -50,8 +50,8 @@ namespace QC4
         private Point _formMoveStartingPoint = new Point(0,0);
         //notify icon context menu
         private ContextMenu _notifyContextMenu;
-        //enable debug mode
-        private bool DebugMode = false;
+        //enable the debug mode menu item
+        private bool AllowDebugMode = false;
         //enable menu items
         private bool AllowDoNotDisturb = true;
         private bool AllowClose = true;
@@ -182,7 +182,7 @@ namespace QC4
             _notifyContextMenu.MenuItems.Add(Item);
             
             //Debug Mode MenuItem
-            if(DebugMode)
+            if(AllowDebugMode)
             {
                 if(_debugMode)
                 {
@@ -1115,11 +1115,11 @@ namespace QC4
             
             if(_databaseConnection.GetSettingValueNoHostName("QC_AllowClientDebugMode") == "1")
             {
-                DebugMode = true;
+                AllowDebugMode = true;
             }
             else
             {
-                DebugMode = false;
+                AllowDebugMode = false;
             }
                         
             //error correction
