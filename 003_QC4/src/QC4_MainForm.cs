@@ -62,7 +62,7 @@ namespace QC4
         /***********************************/
         //timer for attempting re-connection on database fail
         //used on start-up and when database is lost in operation
-        _Timer _timerDatabaseConenctionRetry = new _Timer();
+        _Timer _timerDatabaseConnectionRetry = new _Timer();
         /***********************************/
         //alert checker: timer to retrieve new alerts from database
         private _Timer _timerAlertCheck;
@@ -148,8 +148,8 @@ namespace QC4
             InvokeCheckForAlertResponses();
             
             //set timer values for database connection function
-            _timerDatabaseConenctionRetry.Interval = 15000;
-            _timerDatabaseConenctionRetry.Tick += new EventHandler(_timerDatabaseConenctionRetry_Tick);
+            _timerDatabaseConnectionRetry.Interval = 15000;
+            _timerDatabaseConnectionRetry.Tick += new EventHandler(_timerDatabaseConnectionRetry_Tick);
 
         }
 
@@ -431,20 +431,20 @@ namespace QC4
                     else
                     {
                         LogError("Unable to contact server, check that it is online and that the firewall is configured correctly");
-                        _timerDatabaseConenctionRetry.Start();
+                        _timerDatabaseConnectionRetry.Start();
                     }
                 }
                 else
                 {
                     LogError("Unable to resolve host name, please check server name in connection.ini");
-                    _timerDatabaseConenctionRetry.Start();
+                    _timerDatabaseConnectionRetry.Start();
                 }
 
             }
             else
             {
                 LogError("General Connection Error");
-                _timerDatabaseConenctionRetry.Start();
+                _timerDatabaseConnectionRetry.Start();
             }
         }
 
@@ -493,10 +493,10 @@ namespace QC4
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void _timerDatabaseConenctionRetry_Tick(object sender, EventArgs e)
+        private void _timerDatabaseConnectionRetry_Tick(object sender, EventArgs e)
         {
             //stop the timer
-            _timerDatabaseConenctionRetry.Stop();
+            _timerDatabaseConnectionRetry.Stop();
             
             LogError("Retrying database connection");
 
@@ -550,7 +550,7 @@ namespace QC4
             
             LogError("Database connection failed");
             // This retry timer is a Windows Forms timer.
-            _timerDatabaseConenctionRetry.Start();
+            _timerDatabaseConnectionRetry.Start();
         }
 
         /// <summary>
