@@ -1514,8 +1514,8 @@ namespace QC4
                 }
             }
             
-            int match1 = 0;
-            int match2 = 0;
+            int matchIndex = 0;
+            int position = 0;
             
             List<int> _removeButtonCheck = new List<int>();
             List<int> _removeControlCheck = new List<int>();
@@ -1525,46 +1525,46 @@ namespace QC4
             {
                 // -1 means "not present". If an id appears more than once in _buttonItems, the
                 // last position wins.
-                match1 = -1;
-                match2 = 0;
+                matchIndex = -1;
+                position = 0;
                 
                 //forloop getting all the elements of the GUID we want to delete
                 foreach(ButtonControl thisExistingButton in  _buttonItems)
                 {
                     if(thisExistingButton.ButtonGUID == guid)
-                        match1 = match2;
+                        matchIndex = position;
                     
-                    match2++;
+                    position++;
                 }
                 
                 //if button found, schedule for removal
-                if(match1 > -1)
+                if(matchIndex > -1)
                 {
-                    _removeButtonCheck.Add(match1);
+                    _removeButtonCheck.Add(matchIndex);
                 }
             }
             
-            match1 = 0;
-            match2 = 0;
+            matchIndex = 0;
+            position = 0;
             
             // Positions in Controls are worked out against the collection as it stands before any
             // removal in this pass.
             foreach(int valToBeRemoved in _removeButtonCheck)
             {
-                match1 = -1;
-                match2 = 0;
+                matchIndex = -1;
+                position = 0;
                 
                 foreach(Control thisControl in Controls)
                 {
                     if(thisControl ==  _buttonItems[valToBeRemoved].ControlObject)
-                        match1 = match2;
-                    match2++;
+                        matchIndex = position;
+                    position++;
                     
                 }
                 
-                if(match1 > -1)
+                if(matchIndex > -1)
                 {
-                    _removeControlCheck.Add(match1);
+                    _removeControlCheck.Add(matchIndex);
                 }
                 
                 
