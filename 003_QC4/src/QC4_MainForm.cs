@@ -470,8 +470,8 @@ namespace QC4
         private void _iniSettings_ConnectionINICantReadError(object sender, ConnectionEventArgs e)
         {
             LogError("INI Read Error");
-            LogError(e.Exception.ToString());
-            LogToDatabase(e.Exception.ToString());
+            LogError(e.Exception);
+            LogToDatabase(e.Exception);
             _closedCheckTimer.Start();
             _forceClose = true;
         }
